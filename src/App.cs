@@ -19,6 +19,7 @@ namespace Melmeto.CloudSignatureUpdateAgent
     using System.Threading.Tasks;
     using System.Windows;
     using UI;
+    using AgentProperties = Properties;
     using IEventLog = Logging.IEventLog;
 
     sealed partial class App
@@ -95,7 +96,7 @@ namespace Melmeto.CloudSignatureUpdateAgent
             const string ThisMethod = nameof(Cleanup);
             Trace.WriteLine(new { Class, Method = ThisMethod, Flow = "run" });
 
-            SignatureWriter.Value.ClearSignaturesAsync(false, CancellationToken.None);
+            SignatureWriter.Value.ClearSignaturesAsync(false, CancellationToken.None).GetAwaiter().GetResult();
             if (SignatureWriter.Value.IsBackedUp)
             {
                 SignatureWriter.Value.Restore();
@@ -173,8 +174,8 @@ namespace Melmeto.CloudSignatureUpdateAgent
                 var serviceLocator =
                     new SignatureServiceLocator(
                         httpClient,
-                        Properties.Settings.Default.GeoLocateDataUrl,
-                        Properties.Settings.Default.GeoLocateDataUrlGermany,
+                        AgentProperties.Settings.Default.GeoLocateDataUrl,
+                        AgentProperties.Settings.Default.GeoLocateDataUrlGermany,
                         cache);
 
                 var authenticationContextFactory = new AuthenticationContextFactory(new AuthenticationClientFactory(), eventLog);
@@ -192,14 +193,14 @@ namespace Melmeto.CloudSignatureUpdateAgent
                 // logs that and retries.
                 var globalAzureApplication =
                     new AzureApplication(
-                        Guid.Parse(Properties.Settings.Default.AzureApplicationId),
-                        new Uri(Properties.Settings.Default.AzureApplicationRedirectUri),
+                        Guid.Parse(AgentProperties.Settings.Default.AzureApplicationId),
+                        new Uri(AgentProperties.Settings.Default.AzureApplicationRedirectUri),
                         "https://login.microsoftonline.com/common");
 
                 var germanAzureApplication =
                     new AzureApplication(
-                        Guid.Parse(Properties.Settings.Default.AzureApplicationIdGermany),
-                        new Uri(Properties.Settings.Default.AzureApplicationRedirectUriGermany),
+                        Guid.Parse(AgentProperties.Settings.Default.AzureApplicationIdGermany),
+                        new Uri(AgentProperties.Settings.Default.AzureApplicationRedirectUriGermany),
                         "https://login.microsoftonline.de/common");
 
                 // Keys ignore case, so "de" matches the German cloud application as well as "DE".
@@ -231,10 +232,10 @@ namespace Melmeto.CloudSignatureUpdateAgent
                 var userInterface = new UserInterface(outlookProcess, timeProvider);
                 var outlookSettings = new OutlookSettingsEditor(outlookRegistryEditor, wordApplicationFactory, outlookProcess);
                 var machineInfoProvider = new MachineInfoProvider();
-                var retryStrategy = new SignatureDownloader.SilentAuthRetryStrategy(Properties.Settings.Default.SilentAuthRetryAttempts, Properties.Settings.Default.SilentAuthRetryDelay);
+                var retryStrategy = new SignatureDownloader.SilentAuthRetryStrategy(AgentProperties.Settings.Default.SilentAuthRetryAttempts, AgentProperties.Settings.Default.SilentAuthRetryDelay);
                 // BackgroundSignin takes the interval as a double in milliseconds and rejects zero
                 // or negative intervals and attempt counts, so a bad setting throws here.
-                var backgroundSignin = new BackgroundSignin(userInterface, authenticator, timer, Properties.Settings.Default.LoginDialogSilentAuthDelay.TotalMilliseconds, Properties.Settings.Default.LoginDialogSilentAuthAttempts);
+                var backgroundSignin = new BackgroundSignin(userInterface, authenticator, timer, AgentProperties.Settings.Default.LoginDialogSilentAuthDelay.TotalMilliseconds, AgentProperties.Settings.Default.LoginDialogSilentAuthAttempts);
 
                 var signatureDownloader =
                     new SignatureDownloader(
@@ -493,7 +494,7 @@ namespace Melmeto.CloudSignatureUpdateAgent
                 }
                 catch (Exception ex)
                 {
-                    new Logging.EventLog(EventLogSource).WriteEntry(EventId.AgentFailure, LogLevel.Error, ex, string.Format(Properties.Resources.AgentFailure, RetryDelay));
+                    new Logging.EventLog(EventLogSource).WriteEntry(EventId.AgentFailure, LogLevel.Error, ex, string.Format(AgentProperties.Resources.AgentFailure, RetryDelay));
                     await Task.Delay(RetryDelay).ConfigureAwait(false);
                 }
                 finally

@@ -1,6 +1,7 @@
 using Melmeto.CloudSignatureUpdateAgent.Logging;
 using Melmeto.CloudSignatureUpdateAgent.Properties;
 using Microsoft.Identity.Client;
+using LogLevel = Melmeto.CloudSignatureUpdateAgent.Logging.LogLevel;
 using System;
 using System.Threading.Tasks;
 

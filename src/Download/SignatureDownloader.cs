@@ -11,6 +11,7 @@ using Melmeto.CloudSignatureUpdateAgent.Properties;
 using Melmeto.CloudSignatureUpdateAgent.Time;
 using Melmeto.CloudSignatureUpdateAgent.UI;
 using Microsoft.Identity.Client;
+using LogLevel = Melmeto.CloudSignatureUpdateAgent.Logging.LogLevel;
 
 namespace Melmeto.CloudSignatureUpdateAgent.Download
 {

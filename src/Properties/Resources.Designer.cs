@@ -228,7 +228,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Download Cloud Signature(s) for {0} from {1} failed; {2}.
+        ///   Looks up a localized string similar to Download Cloud Signature(s) for {0} failed; the signature service does not know the address.
         /// </summary>
         internal static string SignaturesNotFound {
             get {
@@ -237,7 +237,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Melmeto Cloud Signature update for {0} postponed; will check again in {1}.
+        ///   Looks up a localized string similar to Melmeto Cloud Signature update for {0} postponed; will check again at the next update.
         /// </summary>
         internal static string SignatureUpdatePostponed {
             get {

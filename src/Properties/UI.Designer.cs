@@ -69,7 +69,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to _Cancel.
+        ///   Looks up a localized string similar to _OK.
         /// </summary>
         public static string OutlookRestartRequiredOkButtonText {
             get {

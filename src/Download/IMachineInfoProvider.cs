@@ -1,0 +1,10 @@
+namespace Melmeto.CloudSignatureUpdateAgent.Download
+{
+    /// <summary>
+    /// Describes this machine for signature requests.
+    /// </summary>
+    internal interface IMachineInfoProvider
+    {
+        MachineInfo GetMachineInfo();
+    }
+}

@@ -1,0 +1,10 @@
+namespace Melmeto.CloudSignatureUpdateAgent.Download
+{
+    /// <summary>
+    /// Creates a signature service client for an endpoint.
+    /// </summary>
+    internal interface ISignatureServiceClientFactory
+    {
+        ISignatureServiceClient CreateSignatureServiceClient(string signatureServiceUri);
+    }
+}

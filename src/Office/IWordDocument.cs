@@ -1,0 +1,10 @@
+// SKELETON: to be written (issue 6).
+using System;
+
+namespace Melmeto.CloudSignatureUpdateAgent.Office
+{
+    internal interface IWordDocument : IDisposable
+    {
+        void Save();
+    }
+}

@@ -1,0 +1,7 @@
+// SKELETON: to be written (issue 6).
+namespace Melmeto.CloudSignatureUpdateAgent.Registry
+{
+    internal sealed class Registry : IRegistry
+    {
+    }
+}
