@@ -1,0 +1,61 @@
+using System;
+using System.Collections.Generic;
+using System.Net.Http;
+using System.Threading;
+using System.Threading.Tasks;
+using Melmeto.CloudSignatureUpdateAgent.Logging;
+using Melmeto.CloudSignatureUpdateAgent.Time;
+
+namespace Melmeto.CloudSignatureUpdateAgent.Tests
+{
+    /// <summary>Keeps the entries written, in order.</summary>
+    internal sealed class RecordingEventLog : IEventLog
+    {
+        public List<Tuple<EventId, LogLevel, string>> Entries { get; } = new List<Tuple<EventId, LogLevel, string>>();
+
+        public void WriteEntry(EventId eventId, LogLevel level, string message) => Entries.Add(Tuple.Create(eventId, level, message));
+
+        public void WriteEntry(EventId eventId, LogLevel level, Exception ex, string message) => WriteEntry(eventId, level, message + "\r\n\r\n" + ex);
+    }
+
+    /// <summary>A clock that never waits: it records each delay asked of it.</summary>
+    internal sealed class RecordingTimeProvider : ITimeProvider
+    {
+        public List<TimeSpan> Delays { get; } = new List<TimeSpan>();
+
+        public DateTimeOffset UtcNow { get; set; } = new DateTimeOffset(2026, 1, 1, 0, 0, 0, TimeSpan.Zero);
+
+        public void Delay(TimeSpan delay) => Delays.Add(delay);
+
+        public Task DelayAsync(TimeSpan delay, CancellationToken cancel)
+        {
+            cancel.ThrowIfCancellationRequested();
+            Delays.Add(delay);
+            return Task.CompletedTask;
+        }
+    }
+
+    /// <summary>Serves requests from the test's own function and keeps each request with its body.</summary>
+    internal sealed class ServingHandler : HttpMessageHandler
+    {
+        private readonly Func<HttpRequestMessage, string, HttpResponseMessage> _serve;
+
+        public ServingHandler(Func<HttpRequestMessage, string, HttpResponseMessage> serve)
+        {
+            _serve = serve;
+        }
+
+        public List<Tuple<HttpRequestMessage, string>> Requests { get; } = new List<Tuple<HttpRequestMessage, string>>();
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            var body = request.Content == null ? null : await request.Content.ReadAsStringAsync().ConfigureAwait(false);
+            lock (Requests)
+            {
+                Requests.Add(Tuple.Create(request, body));
+            }
+
+            return _serve(request, body);
+        }
+    }
+}
