@@ -1,10 +1,15 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Melmeto.CloudSignatureUpdateAgent.Logging;
 using Melmeto.CloudSignatureUpdateAgent.Time;
+using Xunit;
+
+// The tests share one registry (Mono keeps it under ~/.mono/registry) and so run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Melmeto.CloudSignatureUpdateAgent.Tests
 {
@@ -56,6 +61,44 @@ namespace Melmeto.CloudSignatureUpdateAgent.Tests
             }
 
             return _serve(request, body);
+        }
+    }
+
+    /// <summary>
+    /// Registers Outlook 16.0 with a signatures folder in a new temporary folder, and removes it
+    /// all again, with every Office and agent key the test wrote, when disposed.
+    /// </summary>
+    internal sealed class OutlookSandbox : IDisposable
+    {
+        public const string OfficeKeyPath = @"Software\Microsoft\Office\16.0";
+
+        public OutlookSandbox()
+        {
+            Folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            SignaturesFolder = Path.Combine(Folder, "Signatures");
+            Directory.CreateDirectory(SignaturesFolder);
+            using (var key = Microsoft.Win32.Registry.ClassesRoot.CreateSubKey(@"Outlook.Application\CurVer"))
+            {
+                key.SetValue(string.Empty, "Outlook.Application.16");
+            }
+
+            using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(OfficeKeyPath + @"\Common\General"))
+            {
+                key.SetValue("Signatures", SignaturesFolder);
+            }
+        }
+
+        /// <summary>A temporary folder of the test's, removed on dispose.</summary>
+        public string Folder { get; }
+
+        public string SignaturesFolder { get; }
+
+        public void Dispose()
+        {
+            Microsoft.Win32.Registry.ClassesRoot.DeleteSubKeyTree("Outlook.Application", throwOnMissingSubKey: false);
+            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(OfficeKeyPath, throwOnMissingSubKey: false);
+            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Melmeto", throwOnMissingSubKey: false);
+            Directory.Delete(Folder, recursive: true);
         }
     }
 }
