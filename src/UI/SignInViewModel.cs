@@ -11,6 +11,19 @@ namespace Melmeto.CloudSignatureUpdateAgent.UI
     {
         private string _user;
 
+        /// <summary>
+        /// Binds each button's command to its handler; the windows copy these bindings.
+        /// </summary>
+        public SignInViewModel()
+        {
+            PostponeCommand = new RoutedCommand();
+            SignedInCommand = new RoutedCommand();
+            SignInCommand = new RoutedCommand();
+            CommandBindings.Add(new CommandBinding(PostponeCommand, Postpone));
+            CommandBindings.Add(new CommandBinding(SignedInCommand, SignedIn));
+            CommandBindings.Add(new CommandBinding(SignInCommand, SignIn));
+        }
+
         public ICommand PostponeCommand { get; }
         public ICommand SignedInCommand { get; }
         public ICommand SignInCommand { get; }

@@ -50,9 +50,12 @@ namespace Melmeto.CloudSignatureUpdateAgent.UI
 
             while (true)
             {
-                // The prompt returns every ProcessRestartPromptInterval for as long as the same
-                // Outlook process keeps running, whatever the user picks.
-                ShowOutlookRestartWindow();
+                // OK closes Outlook. Cancel brings the prompt back every
+                // ProcessRestartPromptInterval for as long as the same Outlook process keeps running.
+                if (ShowOutlookRestartWindow())
+                {
+                    _outlook.CloseOutlook();
+                }
 
                 var timeElapsed = TimeSpan.Zero;
 
