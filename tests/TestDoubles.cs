@@ -2,8 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Net.Http;
+using System.Runtime.Caching;
 using System.Threading;
 using System.Threading.Tasks;
+using Melmeto.CloudSignatureUpdateAgent.Auth;
+using Melmeto.CloudSignatureUpdateAgent.Download;
 using Melmeto.CloudSignatureUpdateAgent.Logging;
 using Melmeto.CloudSignatureUpdateAgent.Time;
 using Xunit;
@@ -100,5 +103,60 @@ namespace Melmeto.CloudSignatureUpdateAgent.Tests
             Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(@"Software\Melmeto", throwOnMissingSubKey: false);
             Directory.Delete(Folder, recursive: true);
         }
+    }
+
+    /// <summary>Joins the program's parts as App.MainAsync does.</summary>
+    internal static class Join
+    {
+        /// <summary>The downloader over one served HttpClient; the UI and the background sign-in are never reached.</summary>
+        public static SignatureDownloader Downloader(HttpClient httpClient, IEventLog log, ITimeProvider time, IAuthenticator authenticator)
+        {
+            var picker = new ApplicationPicker(
+                new AzureApplication(Guid.NewGuid(), new Uri("https://localhost/global"), "https://login.microsoftonline.com/common"),
+                new Dictionary<string, AzureApplication>(StringComparer.OrdinalIgnoreCase)
+                {
+                    { "DE", new AzureApplication(Guid.NewGuid(), new Uri("https://localhost/de"), "https://login.microsoftonline.de/common") },
+                });
+            return new SignatureDownloader(
+                log,
+                new OpenIdConfigurationLoader(httpClient),
+                new SignatureServiceLocator(httpClient, "https://geo.test/locate", "https://geo.de.test/locate", new MemoryCache("GeoLocate")),
+                picker,
+                null,
+                authenticator,
+                new SignatureServiceClientFactory(httpClient, log),
+                new MachineInfoProvider(),
+                time,
+                new SignatureDownloader.SilentAuthRetryStrategy(5, TimeSpan.FromSeconds(5)),
+                null);
+        }
+    }
+
+    /// <summary>Signs every sender in silently, with a token of its own.</summary>
+    internal sealed class TokenAuthenticator : IAuthenticator
+    {
+        public List<AzureApplication> Applications { get; } = new List<AzureApplication>();
+
+        public Task<IAuthenticationResult> AuthenticateWithoutPromptAsync(AzureApplication application, string sender, CancellationToken cancel)
+        {
+            Applications.Add(application);
+            return Task.FromResult<IAuthenticationResult>(new Token("token-for-" + sender));
+        }
+
+        public Task<IAuthenticationResult> AuthenticateWithPromptAsync(AzureApplication application, string sender) => throw new NotSupportedException();
+
+        public Task RemoveAuthenticationAsync(AzureApplication application, IAuthenticationResult result) => throw new NotSupportedException();
+    }
+
+    internal sealed class Token : IAuthenticationResult
+    {
+        public Token(string accessToken)
+        {
+            AccessToken = accessToken;
+        }
+
+        public string AccessToken { get; }
+
+        public Microsoft.Identity.Client.IAccount Account => null;
     }
 }

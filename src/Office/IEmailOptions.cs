@@ -1,6 +1,8 @@
-// SKELETON: to be written (issue 6).
 namespace Melmeto.CloudSignatureUpdateAgent.Office
 {
+    /// <summary>
+    /// Word's e-mail options, which Outlook uses for its default signatures.
+    /// </summary>
     internal interface IEmailOptions
     {
         IEmailSignature EmailSignature { get; }

@@ -184,60 +184,11 @@ namespace Melmeto.CloudSignatureUpdateAgent.Tests.Download
         private List<Tuple<HttpRequestMessage, string>> Requests(string host) =>
             _handler.Requests.Where(r => r.Item1.RequestUri.Host == host).ToList();
 
-        /// <summary>Joins the downloader's parts as App.MainAsync does, over one served HttpClient.</summary>
         private Task<IReadOnlyCollection<ProfileAddress>> DownloadAsync(Stats stats, params string[] addresses)
         {
             _handler = new ServingHandler(Serve);
-            var httpClient = new HttpClient(_handler);
-            var openIdLoader = new OpenIdConfigurationLoader(httpClient);
-            var locator = new SignatureServiceLocator(httpClient, "https://geo.test/locate", "https://geo.de.test/locate", new MemoryCache("GeoLocate"));
-            var picker = new ApplicationPicker(
-                new AzureApplication(Guid.NewGuid(), new Uri("https://localhost/global"), "https://login.microsoftonline.com/common"),
-                new Dictionary<string, AzureApplication>(StringComparer.OrdinalIgnoreCase)
-                {
-                    { "DE", new AzureApplication(Guid.NewGuid(), new Uri("https://localhost/de"), "https://login.microsoftonline.de/common") },
-                });
-            var downloader = new SignatureDownloader(
-                _log,
-                openIdLoader,
-                locator,
-                picker,
-                null,
-                _authenticator,
-                new SignatureServiceClientFactory(httpClient, _log),
-                new MachineInfoProvider(),
-                _time,
-                new SignatureDownloader.SilentAuthRetryStrategy(5, TimeSpan.FromSeconds(5)),
-                null);
+            var downloader = Join.Downloader(new HttpClient(_handler), _log, _time, _authenticator);
             return downloader.GetSignaturesAsync(addresses.Select(a => new ProfileAddress(new MailAddress(a), "Outlook", false)), stats, CancellationToken.None);
-        }
-
-        /// <summary>Signs every sender in silently, with a token of its own.</summary>
-        private sealed class TokenAuthenticator : IAuthenticator
-        {
-            public List<AzureApplication> Applications { get; } = new List<AzureApplication>();
-
-            public Task<IAuthenticationResult> AuthenticateWithoutPromptAsync(AzureApplication application, string sender, CancellationToken cancel)
-            {
-                Applications.Add(application);
-                return Task.FromResult<IAuthenticationResult>(new Token("token-for-" + sender));
-            }
-
-            public Task<IAuthenticationResult> AuthenticateWithPromptAsync(AzureApplication application, string sender) => throw new NotSupportedException();
-
-            public Task RemoveAuthenticationAsync(AzureApplication application, IAuthenticationResult result) => throw new NotSupportedException();
-        }
-
-        private sealed class Token : IAuthenticationResult
-        {
-            public Token(string accessToken)
-            {
-                AccessToken = accessToken;
-            }
-
-            public string AccessToken { get; }
-
-            public Microsoft.Identity.Client.IAccount Account => null;
         }
     }
 }
