@@ -174,7 +174,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Could not download signature for {0} from {1}, retrying in {2}..
+        ///   Looks up a localized string similar to Could not download signature for {0} on attempt {1}, retrying in {2}..
         /// </summary>
         internal static string GetSignaturesDownloadRetrying {
             get {
@@ -183,7 +183,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to Retrying silent auth, attempt {0}.
+        ///   Looks up a localized string similar to Retrying silent auth for {0}, attempt {1}.
         /// </summary>
         internal static string GetSignaturesSilentAuthRetrying {
             get {
