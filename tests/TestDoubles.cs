@@ -35,10 +35,14 @@ namespace Melmeto.CloudSignatureUpdateAgent.Tests
 
         public void Delay(TimeSpan delay) => Delays.Add(delay);
 
+        /// <summary>Runs at each asynchronous wait, before the wait checks its token.</summary>
+        public Action OnDelay { get; set; }
+
         public Task DelayAsync(TimeSpan delay, CancellationToken cancel)
         {
-            cancel.ThrowIfCancellationRequested();
             Delays.Add(delay);
+            OnDelay?.Invoke();
+            cancel.ThrowIfCancellationRequested();
             return Task.CompletedTask;
         }
     }
