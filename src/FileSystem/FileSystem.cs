@@ -29,5 +29,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.FileSystem
         public void MoveFile(string sourcePath, string destinationPath) => File.Move(sourcePath, destinationPath);
 
         public void DeleteFile(string path) => File.Delete(path);
+
+        public void SetReadOnly(string path, bool readOnly) => new FileInfo(path).IsReadOnly = readOnly;
     }
 }

@@ -31,5 +31,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.FileSystem
         void MoveFile(string sourcePath, string destinationPath);
 
         void DeleteFile(string path);
+
+        void SetReadOnly(string path, bool readOnly);
     }
 }
