@@ -26,8 +26,6 @@ namespace Melmeto.CloudSignatureUpdateAgent.FileSystem
 
         public void CopyFile(string sourcePath, string destinationPath, bool overwrite) => File.Copy(sourcePath, destinationPath, overwrite);
 
-        public void MoveFile(string sourcePath, string destinationPath) => File.Move(sourcePath, destinationPath);
-
         public void DeleteFile(string path) => File.Delete(path);
 
         public void SetReadOnly(string path, bool readOnly) => new FileInfo(path).IsReadOnly = readOnly;

@@ -28,8 +28,6 @@ namespace Melmeto.CloudSignatureUpdateAgent.FileSystem
 
         void CopyFile(string sourcePath, string destinationPath, bool overwrite);
 
-        void MoveFile(string sourcePath, string destinationPath);
-
         void DeleteFile(string path);
 
         void SetReadOnly(string path, bool readOnly);
