@@ -16,6 +16,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.Auth
             // Builds an MSAL public client. Log output goes to Trace, and the PII flag is not
             // checked.
             return PublicClientApplicationBuilder.Create(application.Id.ToString())
+                .WithAuthority(application.Authority)
                 .WithRedirectUri(application.RedirectUri.ToString())
                 .WithLogging((LogLevel level, string message, bool containsPii) => Trace.WriteLine($"{level}: {message}"))
                 .Build();

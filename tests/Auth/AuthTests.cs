@@ -18,7 +18,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.Tests.Auth
     {
         const string Tenant = "11111111-2222-3333-4444-555555555555";
         const string TenantJson = "{\"authorization_endpoint\":\"https://login.example/" + Tenant + "/oauth2/authorize\",\"issuer\":\"https://sts.example/" + Tenant + "/\"}";
-        static readonly AzureApplication App = new AzureApplication(Guid.NewGuid(), new Uri("http://localhost"), "https://login.example/common");
+        static readonly AzureApplication App = new AzureApplication(Guid.NewGuid(), new Uri("http://localhost"), "https://login.microsoftonline.com/common");
 
         readonly string _folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
         readonly RecordingEventLog _log = new RecordingEventLog();
@@ -42,6 +42,27 @@ namespace Melmeto.CloudSignatureUpdateAgent.Tests.Auth
             Assert.Null(await authenticator.AuthenticateWithoutPromptAsync(App, "a@contoso.com", CancellationToken.None));
             Assert.Equal(EventId.AutoAuthenticationFailure, _log.Entries.Single().Item1);
             Assert.True(Store().IsMsal);
+        }
+
+        [Fact]
+        public async Task SilentSignInOfGermanTenantUsesGermanCloudCache()
+        {
+            var germany = new AzureApplication(Guid.NewGuid(), new Uri("http://localhost"), "https://login.microsoftonline.de/common");
+            // MSAL's own cache format: an account of the German cloud, with a valid access token
+            // for the German application.
+            var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+            var item = $"\"home_account_id\":\"uid.{Tenant}\",\"environment\":\"login.microsoftonline.de\",\"client_id\":\"{germany.Id}\",\"realm\":\"{Tenant}\"";
+            Store().SaveCache(System.Text.Encoding.UTF8.GetBytes(
+                $"{{\"Account\":{{\"a\":{{{item},\"local_account_id\":\"uid\",\"username\":\"a@contoso.de\",\"authority_type\":\"MSSTS\"}}}}," +
+                $"\"RefreshToken\":{{\"r\":{{{item},\"credential_type\":\"RefreshToken\",\"secret\":\"refresh\"}}}}," +
+                $"\"AccessToken\":{{\"t\":{{{item},\"credential_type\":\"AccessToken\",\"target\":\"User.Read\",\"secret\":\"german token\",\"cached_at\":\"{now}\",\"expires_on\":\"{now + 3600}\",\"extended_expires_on\":\"{now + 3600}\"}}}}}}"));
+            var json = "{\"authorization_endpoint\":\"https://login.microsoftonline.de/" + Tenant + "/oauth2/authorize\",\"issuer\":\"https://sts.microsoftonline.de/" + Tenant + "/\",\"tenant_region_scope\":\"DE\"}";
+            var authenticator = new AzureActiveDirectoryAuthenticator(new AuthenticationContextFactory(new AuthenticationClientFactory(), _log), Loader(json), _log, Store());
+
+            var result = await authenticator.AuthenticateWithoutPromptAsync(germany, "a@contoso.de", CancellationToken.None);
+
+            Assert.Equal("german token", result?.AccessToken);
+            Assert.Equal(EventId.AcquiredSilentAuthToken, _log.Entries.Single().Item1);
         }
 
         [Fact]
@@ -86,7 +107,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.Tests.Auth
             var ex = await Assert.ThrowsAsync<MsalClientException>(() => new AzureActiveDirectoryAuthenticator(context, Loader("{\"error\":\"x\"}"), _log, Store()).AuthenticateWithPromptAsync(App, "a@contoso.com"));
 
             Assert.Same(context.Thrown, ex);
-            Assert.Equal("https://login.example/common", context.Authority);
+            Assert.Equal(App.Authority, context.Authority);
             Assert.StartsWith("Attempted authentication failure 'code: authentication_canceled'", _log.Entries.Single(e => e.Item1 == EventId.AuthenticationFailure).Item3);
         }
 
