@@ -158,15 +158,15 @@ namespace Melmeto.CloudSignatureUpdateAgent
             UserData.MigrateUserData(AppDomain.CurrentDomain.BaseDirectory, DataFolderPath);
 
             // Everything built in this block lives for one run. A retry from App_OnStartup
-            // rebuilds it all, and the client and timer are disposed when RunAsync finishes or
-            // throws.
+            // rebuilds it all, and the client, timer and cache are disposed when RunAsync finishes
+            // or throws.
             using (var httpClient = new HttpClient())
             using (var timer = new Time.Timer())
             {
                 var outlookRegistryEditor = new OutlookRegistryEditor(registry);
                 var openIdConfigurationLoader = new OpenIdConfigurationLoader(httpClient);
                 // A null config gives the cache its default limits.
-                var cache =
+                using var cache =
                     new MemoryCache(
                         "GeoLocate",
                         null);
@@ -348,7 +348,7 @@ namespace Melmeto.CloudSignatureUpdateAgent
 
                     foreach (var subKeyName in uninstallRegSubKey.GetSubKeyNames())
                     {
-                        var subKey = uninstallRegSubKey.OpenSubKey(subKeyName, writable: true);
+                        using var subKey = uninstallRegSubKey.OpenSubKey(subKeyName, writable: true);
                         if (subKey == null)
                         {
                             Trace.WriteLine(new { Class, Method = nameof(FixAddRemoveProgramsIcon), Text = "skip subkey", Cause = "subkey not found", Name = subKeyName });
@@ -448,6 +448,7 @@ namespace Melmeto.CloudSignatureUpdateAgent
                     await Task.Delay(1000);
                 }
                 Trace.WriteLine(new { Pid = pid, Class, Method = nameof(App_OnStartup), Flow = "single-instance", Text = "creating the mutex with us as owner" });
+                SingleInstanceMutex.Dispose();
                 SingleInstanceMutex = new Mutex(initiallyOwned: true, name: SingleInstanceMutexName);
             }
 

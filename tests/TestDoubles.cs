@@ -136,14 +136,21 @@ namespace Melmeto.CloudSignatureUpdateAgent.Tests
         }
     }
 
-    /// <summary>Signs every sender in silently, with a token of its own.</summary>
+    /// <summary>Signs every sender in silently, with a token of its own, once the queued failures are thrown.</summary>
     internal sealed class TokenAuthenticator : IAuthenticator
     {
         public List<AzureApplication> Applications { get; } = new List<AzureApplication>();
 
+        public Queue<Exception> Failures { get; } = new Queue<Exception>();
+
         public Task<IAuthenticationResult> AuthenticateWithoutPromptAsync(AzureApplication application, string sender, CancellationToken cancel)
         {
             Applications.Add(application);
+            if (Failures.Count > 0)
+            {
+                throw Failures.Dequeue();
+            }
+
             return Task.FromResult<IAuthenticationResult>(new Token("token-for-" + sender));
         }
 

@@ -99,10 +99,10 @@ namespace Melmeto.CloudSignatureUpdateAgent.Download
 
         static async Task<T> DeserializeJsonResponseAsync<T>(HttpResponseMessage response, CancellationToken cancel)
         {
-            if (response.Content == null)
+            if (response.Content == null || response.Content.Headers.ContentLength == 0)
             {
-                // Without a body the caller gets null for reference types or the default value for
-                // value types.
+                // Without a body, or with an empty one, the caller gets null for reference types or
+                // the default value for value types.
                 return default(T);
             }
 

@@ -149,18 +149,20 @@ namespace Melmeto.CloudSignatureUpdateAgent.Download
 
         /// <summary>
         /// Returns null when silent sign-in cannot succeed, so the caller falls back to prompting;
-        /// only network failures propagate as exceptions.
+        /// network failures and cancellation propagate as exceptions, and the errors that the
+        /// strategy retries propagate to the policy until its last attempt.
         /// </summary>
         private Task<IAuthenticationResult> AuthWithoutPromptAsync(string sender, AzureApplication azureApp, CancellationToken cancel)
         {
             var policy = new RetryPolicy(_silentAuthRetryStrategy, _time);
+            var attempt = 0;
             return policy.RetryAsync(async () =>
             {
                 try
                 {
                     return await _authenticator.AuthenticateWithoutPromptAsync(azureApp, sender, cancel).ConfigureAwait(false);
                 }
-                catch (Exception ex) when (IsNetworkUnavailable(ex)) 
+                catch (Exception ex) when (IsNetworkUnavailable(ex) || ex is OperationCanceledException || _silentAuthRetryStrategy.TryGetRetryDelay(++attempt, ex, out _))
                 {
                     throw;
                 }

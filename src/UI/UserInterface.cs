@@ -82,10 +82,17 @@ namespace Melmeto.CloudSignatureUpdateAgent.UI
         {
             return Application.Current.Dispatcher.Invoke(() =>
                 {
-                    // Kept so that CloseSignInWindow can later close this dialog from another
-                    // thread.
+                    // Kept while the dialog is open so that CloseSignInWindow can close it from
+                    // another thread.
                     var viewModel = SignInView = new SignInViewModel() { User = smtpAddress };
-                    return new SignInWindow(viewModel).ShowDialog() == true;
+                    try
+                    {
+                        return new SignInWindow(viewModel).ShowDialog() == true;
+                    }
+                    finally
+                    {
+                        SignInView = null;
+                    }
                 }
             );
         }
@@ -108,7 +115,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.UI
             {
                 // Closes with true, as if the user had confirmed. The call is marshalled because
                 // the close handler touches the window.
-                Application.Current.Dispatcher?.Invoke(() => SignInView.OnCloseDialog(true));
+                Application.Current.Dispatcher?.Invoke(() => SignInView?.OnCloseDialog(true));
             }
         }
     }

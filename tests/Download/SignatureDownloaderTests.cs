@@ -107,6 +107,21 @@ namespace Melmeto.CloudSignatureUpdateAgent.Tests.Download
         }
 
         [Fact]
+        public async Task SilentSignInRetriesClientErrorsAndStopsOnCancellation()
+        {
+            _authenticator.Failures.Enqueue(new Microsoft.Identity.Client.MsalClientException("request_timeout"));
+
+            Assert.Equal(AddressStatus.DownloadedFromServer, Assert.Single(await DownloadAsync(new Stats(), "a@contoso.com")).Status);
+            Assert.Equal(new[] { TimeSpan.FromSeconds(5) }, _time.Delays);
+
+            _authenticator.Failures.Enqueue(new OperationCanceledException());
+            var stats = new Stats();
+            await DownloadAsync(stats, "b@contoso.com");
+
+            Assert.Equal("b@contoso.com: Error (" + new OperationCanceledException().Message + ")", stats.ToString());
+        }
+
+        [Fact]
         public async Task UnknownAddressIsLogged()
         {
             _signatures = () => Json(HttpStatusCode.NotFound, @"{ ""errors"": [ ""unknown sender"" ] }");
