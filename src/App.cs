@@ -36,7 +36,7 @@ namespace Melmeto.CloudSignatureUpdateAgent
         /// Auto-reset, so one Set wakes one waiting listener and the event resets itself. A new
         /// instance uses it to ask the running one to exit.
         /// </summary>
-        private static readonly EventWaitHandle SingleInstancEventWaitHandle = new EventWaitHandle(initialState: false, mode: EventResetMode.AutoReset, name: SingleInstanceEventName);
+        private static readonly EventWaitHandle SingleInstanceEventWaitHandle = new EventWaitHandle(initialState: false, mode: EventResetMode.AutoReset, name: SingleInstanceEventName);
         private const string EventLogSource = "Application";
         private const string SingleInstanceMutexName = @"Local\Melmeto.CloudSignatureAgent-single-instance-mutex";
         private const string SingleInstanceEventName = @"Local\Melmeto.CloudSignatureAgent-single-instance-event";
@@ -271,7 +271,7 @@ namespace Melmeto.CloudSignatureUpdateAgent
         {
             Trace.WriteLine(new { Class, Method = nameof(AskExistingApplicationInstanceToExit), SingleInstanceEventName });
             // Wakes the listener in the running instance.
-            SingleInstancEventWaitHandle.Set();
+            SingleInstanceEventWaitHandle.Set();
         }
 
         private static void SpawnQuitEventListener()
@@ -281,7 +281,7 @@ namespace Melmeto.CloudSignatureUpdateAgent
             // abandoned.
             var thread = new Thread(new ThreadStart(() =>
                 {
-                    while (SingleInstancEventWaitHandle.WaitOne())
+                    while (SingleInstanceEventWaitHandle.WaitOne())
                     {
                         Current.Dispatcher.BeginInvoke(new Action(() =>
                             {

@@ -275,7 +275,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.Download
                 return AddressStatus.Skipped;
             }
 
-            var location = await GetSigntureServiceLocationAsync(domain, region, cancel).ConfigureAwait(false);
+            var location = await GetSignatureServiceLocationAsync(domain, region, cancel).ConfigureAwait(false);
             if (string.IsNullOrEmpty(location))
             {
                 Trace.TraceInformation("Skipping signature download for {0} because no signature service was found for the account.", address);
@@ -379,7 +379,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.Download
             return status;
         }
 
-        private async Task<string> GetSigntureServiceLocationAsync(string domain, string region, CancellationToken cancel)
+        private async Task<string> GetSignatureServiceLocationAsync(string domain, string region, CancellationToken cancel)
         {
             var location = await _signatureServiceLocator.GetSignatureServiceLocationAsync(domain, region, cancel).ConfigureAwait(false);
             var endpoint = location?.Endpoint;
