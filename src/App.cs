@@ -107,16 +107,16 @@ namespace Melmeto.CloudSignatureUpdateAgent
             EnableRunAtSignon(enable: false);
 
             // Roaming signatures backup
-            var orer = new OutlookRegistryEditor(new Registry.Registry());
+            var outlookRegistryEditor = new OutlookRegistryEditor(new Registry.Registry());
             // A null backup means the roaming setting was never changed, so nothing is restored. A
             // backup of -1 marks a value that was originally absent. A backup of 1 restores 1, and
             // a backup of -1 sets it back to null. The backup is then cleared, so a second cleanup
             // changes nothing.
-            var oldOrig = orer.DisableRoamingSignaturesBackup;
-            if (oldOrig != null)
+            var roamingSignaturesBackup = outlookRegistryEditor.DisableRoamingSignaturesBackup;
+            if (roamingSignaturesBackup != null)
             {
-                orer.DisableRoamingSignatures = oldOrig != -1 ? oldOrig : null;
-                orer.DisableRoamingSignaturesBackup = null;
+                outlookRegistryEditor.DisableRoamingSignatures = roamingSignaturesBackup != -1 ? roamingSignaturesBackup : null;
+                outlookRegistryEditor.DisableRoamingSignaturesBackup = null;
             }
 
             Trace.WriteLine(new { Class, Method = ThisMethod, Flow = "done" });
@@ -147,15 +147,15 @@ namespace Melmeto.CloudSignatureUpdateAgent
 
             // Both older locations are migrated into this folder before anything reads it, because
             // the token cache file is placed here.
-            var DataFolderPath = Path.Combine(
+            var dataFolderPath = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Melmeto");
 
             UserData.MigrateUserData(
                 Path.Combine(Path.GetTempPath(), "Melmeto"),
-                DataFolderPath);
+                dataFolderPath);
 
             // Account for the previous data storage location (in case of an update)
-            UserData.MigrateUserData(AppDomain.CurrentDomain.BaseDirectory, DataFolderPath);
+            UserData.MigrateUserData(AppDomain.CurrentDomain.BaseDirectory, dataFolderPath);
 
             // Everything built in this block lives for one run. A retry from App_OnStartup
             // rebuilds it all, and the client, timer and cache are disposed when RunAsync finishes
@@ -185,7 +185,7 @@ namespace Melmeto.CloudSignatureUpdateAgent
                         fileSystem:
                             fileSystem,
                         protectedFilePath:
-                            UserData.GetTokenCacheFilePath(DataFolderPath),
+                            UserData.GetTokenCacheFilePath(dataFolderPath),
                         log:
                             eventLog);
 
@@ -251,9 +251,9 @@ namespace Melmeto.CloudSignatureUpdateAgent
                         retryStrategy,
                         backgroundSignin);
 
-                var sut = new SignatureUpdater(eventLog, outlookRegistryEditor, signatureDownloader, signatureWriter, outlookSettings, userInterface);
+                var signatureUpdater = new SignatureUpdater(eventLog, outlookRegistryEditor, signatureDownloader, signatureWriter, outlookSettings, userInterface);
                 var installationChecker = new InstallationChecker(registry);
-                var agent = new SignatureUpdateAgent(sut, eventLog, timeProvider, installationChecker);
+                var agent = new SignatureUpdateAgent(signatureUpdater, eventLog, timeProvider, installationChecker);
                 // After this, App_OnStartup resumes off the UI thread, which is why SafeShutdown
                 // marshals back to the dispatcher.
                 return await agent.RunAsync(cancel).ConfigureAwait(false);
@@ -401,8 +401,8 @@ namespace Melmeto.CloudSignatureUpdateAgent
 
                 // Quoted because the Start Menu path contains spaces. The value launches the
                 // .appref-ms shortcut, not the executable.
-                var folderPath = "\"" + shortcutFileInStartMenu + "\"";
-                var ValueName = "Melmeto Cloud Signature Update Agent";
+                var quotedShortcutPath = "\"" + shortcutFileInStartMenu + "\"";
+                const string ValueName = "Melmeto Cloud Signature Update Agent";
                 Trace.WriteLine(new
                 {
                     Class,
@@ -411,13 +411,13 @@ namespace Melmeto.CloudSignatureUpdateAgent
                     enable,
                     programsFolderPath,
                     shortcutFileName,
-                    folderPath,
+                    quotedShortcutPath,
                     ValueName,
                 });
 
                 if (enable)
                 {
-                    autorunRegSubKey.SetValue(ValueName, folderPath);
+                    autorunRegSubKey.SetValue(ValueName, quotedShortcutPath);
                 }
                 else
                 {

@@ -50,10 +50,10 @@ namespace Melmeto.CloudSignatureUpdateAgent.Tests.Office
 
                 editor.Reset();
                 // App.Cleanup's roaming restore.
-                var oldOrig = registry.DisableRoamingSignaturesBackup;
-                if (oldOrig != null)
+                var roamingSignaturesBackup = registry.DisableRoamingSignaturesBackup;
+                if (roamingSignaturesBackup != null)
                 {
-                    registry.DisableRoamingSignatures = oldOrig != -1 ? oldOrig : null;
+                    registry.DisableRoamingSignatures = roamingSignaturesBackup != -1 ? roamingSignaturesBackup : null;
                     registry.DisableRoamingSignaturesBackup = null;
                 }
 
