@@ -8,7 +8,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.Time
         private readonly System.Timers.Timer _timer;
 
         public object StateInfo { get; private set; }
-        private ElapsedEventHandler CustomEventEventHandler { get; set; }
+        private ElapsedEventHandler ElapsedHandler { get; set; }
 
         public Timer()
         {
@@ -19,7 +19,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.Time
         public virtual void StartTimer(ElapsedEventHandler elapsedEventHandler, double interval, object stateInfo)
         {
             // Each start replaces the previous handler and state; only one handler is ever active.
-            CustomEventEventHandler = elapsedEventHandler;
+            ElapsedHandler = elapsedEventHandler;
             StateInfo = stateInfo;
 
             _timer.Interval = interval;
@@ -36,7 +36,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.Time
         public void OnElapsed(object sender, ElapsedEventArgs e)
         {
             // sender is the inner System.Timers.Timer, not this wrapper.
-            CustomEventEventHandler?.Invoke(sender, e);
+            ElapsedHandler?.Invoke(sender, e);
         }
 
         public void Dispose()

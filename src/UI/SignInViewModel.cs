@@ -63,12 +63,12 @@ namespace Melmeto.CloudSignatureUpdateAgent.UI
         /// </summary>
         private static string XmlEncode(string s)
         {
-            var t = new StringBuilder(s);
-            t.Replace(@"&", @"&amp;");
-            t.Replace(@"<", @"&lt;");
-            t.Replace(@">", @"&gt;");
-            t.Replace("\"", @"&quot;");
-            return t.ToString();
+            var encoded = new StringBuilder(s);
+            encoded.Replace(@"&", @"&amp;");
+            encoded.Replace(@"<", @"&lt;");
+            encoded.Replace(@">", @"&gt;");
+            encoded.Replace("\"", @"&quot;");
+            return encoded.ToString();
         }
 
         private void Postpone(object sender, ExecutedRoutedEventArgs e)
