@@ -84,7 +84,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.Download
                 var response = webEx?.Response as HttpWebResponse;
                 if (response?.StatusCode == HttpStatusCode.Unauthorized)
                 {
-                    Trace.WriteLine(String.Format("HttpRequestException is Unauthorized. Will prompt for manual sign-in."));
+                    Trace.WriteLine("HttpRequestException is Unauthorized. Will prompt for manual sign-in.");
                     return false;
                 }
 
@@ -301,14 +301,14 @@ namespace Melmeto.CloudSignatureUpdateAgent.Download
             // Silent auth failed or we don't have an access token for the correct tenant, so prompt the user to sign-in.
             Trace.TraceInformation("Silent auth failed for {0}. The user must be prompted.", address);
 
-            bool showLoginDialog;
+            bool signInChosen;
             try
             {
                 // Background sign-in runs only while the sign-in window is open; the finally block
                 // stops it even when the window throws.
                 _backgroundSignin.Start(azureApplication, sender);
 
-                showLoginDialog = _ui.ShowSignInWindow(sender);
+                signInChosen = _ui.ShowSignInWindow(sender);
             }
             finally
             {
@@ -326,7 +326,7 @@ namespace Melmeto.CloudSignatureUpdateAgent.Download
             }
 
             // False means the user chose to postpone rather than sign in.
-            if (!showLoginDialog)
+            if (!signInChosen)
             {
                 Trace.TraceInformation("Prompted auth failed for {0}. The user postponed.", address);
                 LogPostponed(sender);
